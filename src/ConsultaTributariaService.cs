@@ -26,7 +26,7 @@ public class ConsultaTributariaService
     {
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri("https://apihmg.consultatributaria.com.br/api_2/")
+            BaseAddress = new Uri(configuration["ConsultaTributaria:BaseUrl"]!)
         };
 
         _httpLocal = httpLocal;
