@@ -500,7 +500,7 @@ public async Task<List<int>> EnviarLoteProdutosParaHmgAsync(List<ProdutoVrLocalI
             IS = new
             {
                 cstIS = p.cstIS ?? "0.0",
-                classТribIS = p.classТribIS ?? "0.0",
+                classTribIS = p.classTribIS ?? "0.0",
                 pIS = p.pIS ?? "0.0"
             }
         }
@@ -595,7 +595,7 @@ public class ProdutoVrLocalItem
     public string pRedAliqCBS { get; set; }
     public string pAliqEfetCBS { get; set; }
     public string cstIS { get; set; }
-    public string classТribIS { get; set; }
+    public string classTribIS { get; set; }
     public string pIS { get; set; }
 }
 }

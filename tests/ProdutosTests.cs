@@ -48,6 +48,9 @@ namespace LorviLor.Tests
             var servico = NovoServico();
             await servico.LoginAsync();
             Assert.Equal(6, Assert.Single(await servico.ConsultarLotesAsync()).tamanho);
+
+            // A classificação do Imposto Seletivo vem da API VR pela chave classTribIS
+            Assert.Equal("000001", (await servico.BuscarProdutosVrLocalAsync()).Single(p => p.codigo == 105).classTribIS);
         }
 
         [Fact]
